@@ -248,6 +248,122 @@ public sealed class Bridge
         catch (Exception e) when (e is IOException or HttpRequestException or OperationCanceledException or Fault) { return null; }
     }
 
+    /// <summary>
+    /// The page's commands; file paths come only from the dialogs here, never from the page.
+    /// </summary>
+    public async Task<object?> Invoke(string cmd, JsonElement a, CancellationToken ct)
+    {
+        switch (cmd)
+        {
+            case "boot": return State();
+            case "connect": await Connect(JsonSerializer.Deserialize<Enrollment>(a, Wire.Json)!, ct); return State();
+            case "login": await Connect(await link.Login(Link.DefaultField, S(a, "username"), S(a, "password"), ct), ct); return State();
+            case "forget": link.Forget(); Launcher.Load(); publishing.Restore(); Log("배포 서버 연결 해제"); return State();
+            case "refresh": await Launcher.Refresh(ct); return State();
+            case "details": return Launcher.Details(I(a, "company_id"), I(a, "product_id"));
+            case "registerDevice": await Launcher.RegisterDevice(S(a, "name"), a.GetProperty("automatic").GetBoolean(), ct); return State();
+            case "defaults":
+                Launcher.Defaults(ChoiceOf(a), a.GetProperty("login").GetBoolean(), a.GetProperty("auto").GetBoolean(),
+                    a.TryGetProperty("auto_update", out var autoUpdate) ? autoUpdate.GetBoolean() : null);
+                return State();
+            case "chooseFolder":
+                if (Folder("제품 설치 폴더 선택") is not { } root) return null;
+                Launcher.SetFolder(ChoiceOf(a), root); return State();
+            case "run":
+                try { await Launcher.RunSelected(ChoiceOf(a), a.GetProperty("shown_build").GetInt64(), a.GetProperty("shown_base_hash").GetString(), ct); }
+                finally { notify("progressEnd", new { }); }
+                return State();
+            case "approve":
+                try { await Launcher.Approve(ct); } finally { notify("progressEnd", new { }); }
+                return State();
+            case "defer": Launcher.Defer(); return State();
+            case "estimate": return await Launcher.Estimate(ct);
+            case "cancelPrepared": Launcher.CancelPrepared(ChoiceOf(a), a.GetProperty("build").GetInt64()); return State();
+            case "uninstall": await Launcher.Uninstall(ChoiceOf(a), S(a, "hash"), ct); return State();
+            case "confirm": Launcher.Confirm(ChoiceOf(a)); return State();
+            case "installRequirements":
+                await Launcher.InstallRequirements(ct, a.TryGetProperty("confirmed_code", out var code) ? code.GetString() : null,
+                    a.TryGetProperty("manifest_hash", out var hash) ? hash.GetString() : null);
+                return State();
+            case "deferInstall": Launcher.DeferInstall(); return State();
+            case "fieldFolder":
+                var pickup = FieldPickup ?? throw new Fault("현장 런처에서만 사용할 수 있습니다.", 422);
+                if (a.TryGetProperty("clear", out var clear) && clear.GetBoolean()) pickup.AddFolder(null);
+                else if (Folder("현장 PC의 업무 자료 폴더 선택") is { } shared) pickup.AddFolder(shared);
+                else return null;
+                return State();
+            case "companyImage": return await CompanyImage(a, ct);
+            case "productImage": return await ProductImage(a, ct);
+        }
+        if (!publisher) throw new Fault("알 수 없는 명령입니다. " + cmd, 422);
+        switch (cmd)
+        {
+            case "local": await Local(ct); Log("로컬 관리 서버 연결"); return State();
+            case "api":
+                return await link.Json(S(a, "method"), S(a, "path"), a.TryGetProperty("body", out var body) && body.ValueKind != JsonValueKind.Null ? body : null,
+                    a.TryGetProperty("key", out var key) ? key.GetString() : null, a.TryGetProperty("match", out var match) && match.ValueKind == JsonValueKind.Number ? match.GetInt64() : null, ct);
+            case "shareFolder": return Folder("설치 파일을 둘 공유 폴더 선택") is { } share ? NetworkPath(share) : null;
+            case "chooseSource":
+                var chosen = a.GetProperty("zip").GetBoolean() ? FileChoice("실행 폴더 ZIP 선택", "ZIP 파일|*.zip") : Folder("실행 폴더 선택");
+                if (chosen is null) return null;
+                source = chosen; return new { name = Path.GetFileName(chosen) };
+            case "chooseInstaller":
+                if (FileChoice("종속성 설치 파일 선택", "설치 파일|*.exe;*.msi") is not { } installer) return null;
+                var id = Guid.NewGuid(); installerChoices[id] = installer;
+                return new { id, name = Path.GetFileName(installer) };
+            case "stage":
+                var installers = a.GetProperty("installers").EnumerateArray().Select(x => new InstallerInput(S(x, "code"), S(x, "version"),
+                    installerChoices.GetValueOrDefault(x.GetProperty("id").GetGuid()) ?? throw new Fault("종속성 설치 파일을 다시 선택해 주세요.", 422))).ToArray();
+                var from = a.GetProperty("installers_only").GetBoolean() ? "" : source ?? throw new Fault("실행 폴더 또는 ZIP을 선택해 주세요.", 422);
+                try
+                {
+                    return await publishing.Stage(from, I(a, "company_id"), I(a, "product_id"), JsonSerializer.Deserialize<Draft>(a.GetProperty("draft"), Wire.Json)!,
+                        ct, a.GetProperty("overlay").GetBoolean(), installers);
+                }
+                finally { notify("progressEnd", new { }); }
+            case "upload":
+                var prepared = publishing.Prepared ?? throw new Fault("먼저 실행 폴더를 검증해 주세요.", 422);
+                long build;
+                try { build = await publishing.Upload(ct); } finally { notify("progressEnd", new { }); }
+                publishing.Finish(prepared.Company, prepared.Product, build);
+                Log($"빌드 업로드 · {prepared.Company}/{prepared.Product} #{build}");
+                return new { build };
+            case "publishLauncher": return await PublishLauncher(ct);
+            case "chooseLogo":
+                if (FileChoice("업체 로고 선택", "이미지|*.png;*.jpg;*.jpeg;*.webp") is not { } image) return null;
+                logo = image;
+                return $"data:{Mime(image)};base64,{Convert.ToBase64String(File.ReadAllBytes(image))}";
+            case "uploadLogo":
+                var picture = logo ?? throw new Fault("업체 로고를 먼저 선택해 주세요.", 422);
+                await Upload($"/v1/admin/companies/{I(a, "company_id")}/logo", File.ReadAllBytes(picture), Mime(picture), ct);
+                logo = null; return new { };
+            case "productIcon":
+                if (FileChoice("제품 아이콘 선택", "아이콘|*.ico;*.png") is not { } icon) return null;
+                var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                using (var input = File.OpenRead(icon))
+                    encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(ProductIconFile.BestFrame(
+                        System.Windows.Media.Imaging.BitmapFrame.Create(input, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad))));
+                using (var png = new MemoryStream())
+                {
+                    encoder.Save(png);
+                    await Upload($"/v1/admin/companies/{I(a, "company_id")}/products/{I(a, "product_id")}/icon", png.ToArray(), "image/png", ct);
+                }
+                return new { };
+            case "fieldList": return await receiver!.List(I(a, "company_id"), a.GetProperty("device_id").GetGuid(), S(a, "key"), ct);
+            case "fieldSave":
+                if (Folder("받은 자료를 저장할 폴더 선택") is not { } directory) return null;
+                return new { saved = await receiver!.Save(I(a, "company_id"), a.GetProperty("device_id").GetGuid(),
+                    a.GetProperty("keys").EnumerateArray().Select(k => k.GetString() ?? "").ToArray(), directory, ct) };
+        }
+        throw new Fault("알 수 없는 명령입니다. " + cmd, 422);
+    }
+
+    async Task Upload(string path, byte[] data, string type, CancellationToken ct)
+    {
+        using var content = new ByteArrayContent(data) { Headers = { ContentType = new(type) } };
+        using var response = await link.Send("PUT", path, content, ct: ct);
+    }
+
     static string Mime(string file) => Path.GetExtension(file).ToLowerInvariant() switch
     { ".png" => "image/png", ".webp" => "image/webp", _ => "image/jpeg" };
 }

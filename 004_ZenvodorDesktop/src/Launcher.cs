@@ -198,7 +198,7 @@ public sealed partial class Launcher(Link link, Action<string, object> notify, A
         else {
             using var response = await link.Send("GET",
                 $"/v1/companies/{c.CompanyId}/products/{c.ProductId}/builds/{o.Build.BuildNo}/release.json",
-                stop: ct);
+                ct: ct);
             data = await response.Content.ReadAsByteArrayAsync(ct);
         }
         if (Wire.Hash(data) != o.Build.ManifestSha256) throw new Fault("설치 명세가 서명된 해시와 다릅니다.", 422);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zenvodor.Engine;
 
 namespace Zenvodor.Desktop;
 

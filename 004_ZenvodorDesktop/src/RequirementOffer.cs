@@ -1,4 +1,3 @@
-using Zenvodor.Engine;
 
 namespace Zenvodor.Desktop;
 
