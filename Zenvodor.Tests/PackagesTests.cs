@@ -28,10 +28,13 @@ public class PackagesTests : Scratch
     }
 
     [Fact]
-    public void PackingRefusesOutputInsideSourceAndInspectRefusesBadRolesAndControlFiles()
+    public void PackingRefusesOutputInsideSourceAndLinksAndInspectRefusesBadRolesAndControlFiles()
     {
         var src = Folder("src", V1);
         Assert.Throws<Fault>(() => Packages.PackFolder(src, Path.Combine(src, "out.zip"), Roles));
+        var linked = Folder("linked", V1);
+        File.CreateSymbolicLink(Path.Combine(linked, "app/link.txt"), Path.Combine(linked, "app/old.txt"));
+        Assert.Throws<Fault>(() => Packages.PackFolder(linked, At("linked.zip"), Roles));
         Packages.PackFolder(src, At("full.zip"), Roles);
         Assert.Throws<Fault>(() => Packages.Inspect(At("full.zip"), [new("x", "없음", "app/missing.exe")]));
         Packages.PackFolder(Folder("dll", new() { ["app/main.exe"] = Exe(dll: true) }), At("dll.zip"), Roles);
