@@ -190,18 +190,7 @@ public sealed partial class Launcher(Link link, Action<string, object> notify, A
 
     public async Task<object> Estimate(CancellationToken ct) {
         var o = Proposal ?? throw new Fault("대기 중인 설치 안내가 없습니다.", 422);
-        var c = o.Choice;
-        string cache = InstallFor(c.CompanyId, c.ProductId).Snapshot(o.Build.ManifestSha256) + ".json";
-        byte[] data;
-        if (File.Exists(cache))
-            data = await File.ReadAllBytesAsync(cache, ct);
-        else {
-            using var response = await link.Send("GET",
-                $"/v1/companies/{c.CompanyId}/products/{c.ProductId}/builds/{o.Build.BuildNo}/release.json",
-                ct: ct);
-            data = await response.Content.ReadAsByteArrayAsync(ct);
-        }
-        if (Wire.Hash(data) != o.Build.ManifestSha256) throw new Fault("설치 명세가 서명된 해시와 다릅니다.", 422);
+        byte[] data = await ReleaseData(o, InstallFor(o.Choice.CompanyId, o.Choice.ProductId), ct);
         var plan = Wire.TransferPlan(Wire.Read<Manifest>(data), o.From, o.FromHash);
         return new { bytes = plan.Sum(x => x.SizeBytes), packages = plan.Length, kind = plan[0].Kind };
     }

@@ -40,19 +40,27 @@ public sealed partial class Launcher {
         Status = "서버 연결됨 · 카탈로그 " + catalogs.Count + "개";
     }
 
-    public async Task Approve(CancellationToken ct) {
-        var o = Proposal ?? throw new Fault("대기 중인 설치 안내가 없습니다.", 422);
-        var c = o.Choice; var i = InstallFor(c.CompanyId, c.ProductId);
+    // The offered build's manifest, from the install's cache or the server, checked against the signed hash.
+    private async Task<byte[]> ReleaseData(Offer o, Install i, CancellationToken ct) {
+        var c = o.Choice;
         string cache = i.Snapshot(o.Build.ManifestSha256) + ".json";
         byte[] data;
         if (File.Exists(cache))
             data = await File.ReadAllBytesAsync(cache, ct);
         else {
             using var response = await link.Send("GET",
-                $"/v1/companies/{c.CompanyId}/products/{c.ProductId}/builds/{o.Build.BuildNo}/release.json", ct: ct);
+                $"/v1/companies/{c.CompanyId}/products/{c.ProductId}/builds/{o.Build.BuildNo}/release.json",
+                ct: ct);
             data = await response.Content.ReadAsByteArrayAsync(ct);
         }
         if (Wire.Hash(data) != o.Build.ManifestSha256) throw new Fault("설치 명세가 서명된 해시와 다릅니다.", 422);
+        return data;
+    }
+
+    public async Task Approve(CancellationToken ct) {
+        var o = Proposal ?? throw new Fault("대기 중인 설치 안내가 없습니다.", 422);
+        var i = InstallFor(o.Choice.CompanyId, o.Choice.ProductId);
+        byte[] data = await ReleaseData(o, i, ct);
         var target = new Installed(Wire.Read<Manifest>(data), o.Build.ManifestSha256);
         var consent = Install.Consent(target.Manifest, target.ManifestSha256, i.Current);
         if (!i.Cached(target)) {
