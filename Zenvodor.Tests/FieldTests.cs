@@ -88,4 +88,12 @@ public class FieldTests : Scratch
         File.AppendAllText(Path.Combine(shared, "note.txt"), "추가");
         Assert.Throws<Fault>(() => shelf.CheckVersion(note.Key, file));
     }
+
+    [Fact]
+    public void OfficeSideTakesTheSingleHashedBlockOfAnEmptyFile()
+    {
+        var empty = new Desktop.FileBlock(0, 0, [], Wire.Hash([]));
+        Assert.True(Desktop.FieldFiles.Valid(empty, 0, false));
+        Assert.False(Desktop.FieldFiles.Valid(empty with { Sha256 = null }, 0, false));
+    }
 }

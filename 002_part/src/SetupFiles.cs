@@ -191,8 +191,8 @@ sealed class SetupFiles {
             foreach (string part in parts) {
                 string ready = Path.Combine(stage, part), dest = Path.Combine(target, part), keep = dest + ".previous-" + id;
                 // An existing product folder is moved aside as .previous-<id> rather than deleted.
-                // On failure, the undo steps move it back.
-                if (Directory.Exists(dest)) { Directory.Move(dest, keep); old.Push(() => Directory.Move(keep, dest)); }
+                // On failure, the undo steps move it back; on success it is retired with the rest.
+                if (Directory.Exists(dest)) { Directory.Move(dest, keep); old.Push(() => Directory.Move(keep, dest)); retired.Add(keep); }
                 // Undoing moves the new folder back into the stage so the old one can return to
                 // its name.
                 Directory.Move(ready, dest); old.Push(() => Directory.Move(dest, ready));
@@ -221,9 +221,9 @@ sealed class SetupFiles {
             throw;
         }
         finally { if (of && Directory.Exists(stage)) Directory.Delete(stage, true); }
-        // Displaced shortcuts and files are deleted only after the whole install has succeeded.
-        // Until then they stay available to rollback.
-        foreach (string file in retired) File.Delete(file);
+        // Displaced folders, shortcuts and files are deleted only after the whole install has
+        // succeeded. Until then they stay available to rollback.
+        foreach (string file in retired) if (Directory.Exists(file)) Directory.Delete(file, true); else File.Delete(file);
     }
     static void Retire(string path, string id, Stack<Action> rollback, List<string> retired) {
         string old = path + ".previous-" + id; File.Move(path, old);

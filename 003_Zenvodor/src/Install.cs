@@ -261,11 +261,11 @@ public sealed class Install
             // An existing file this product never managed is refused rather than overwritten.
             if (existed&&!old.ContainsKey(name))
                 throw new Fault($"관리 대상으로 등록되지 않은 기존 파일과 충돌합니다. {name}", 422);
-            if (existed) growth+=new FileInfo(file).Length;
+            growth+=existed?new FileInfo(file).Length:e?.SizeBytes??0;
             changes.Add(new(name,existed));
         }
-        // Needs room for backups of every replaced file plus the largest new file's temporary
-        // copy.
+        // Needs room for backups of every replaced file, every added file, plus the largest new
+        // file's temporary copy.
         Space(Root,growth+m.ManagedFiles.Max(e=>e.SizeBytes));
         var rollback=Paths.Under(Work,"rollback");
         if (Directory.Exists(rollback)) Directory.Delete(rollback,true);

@@ -130,7 +130,7 @@ public sealed class Bridge
         var old = link.Config;
         // The new enrollment is probed first; on any failure the previous config, or none, is put
         // back before rethrowing.
-        try { link.Set(e); await link.Json("GET", publisher ?
+        try { link.Set(e, false); await link.Json("GET", publisher ?
             "/v1/admin/companies" : "/v1/companies", ct: ct); }
         catch { if (old is not null) link.Set(old); else link.Clear(); throw; }
         // The second Set call persists the enrollment, and only after the probe succeeds.
@@ -154,6 +154,7 @@ public sealed class Bridge
         }
         if (!File.Exists(cred))
             throw new Fault("이 계정에서 API의 --init 초기 등록을 먼저 실행해 주세요.");
+        var old = link.Config;
         async Task Apply()
         {
             var json = Wire.Read<JsonElement>(File.ReadAllBytes(Path.Combine(home, "public.json")));
@@ -162,8 +163,10 @@ public sealed class Bridge
             var plain = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(cred), null, DataProtectionScope.CurrentUser));
             var e = new Enrollment("https://127.0.0.1:58443", json.GetProperty("deployment_id").GetGuid(),
                 S(json, "public_key_pin"), plain, S(json, "tls_pin"));
-            // Probes the setup status before persisting, the same order Connect uses.
-            link.Set(e); await link.Json("GET", "/v1/admin/setup/status", ct: ct);
+            // Probes the setup status before persisting, the same order Connect uses; a failed probe
+            // puts the previous config, or none, back.
+            try { link.Set(e, false); await link.Json("GET", "/v1/admin/setup/status", ct: ct); }
+            catch { if (old is not null) link.Set(old); else link.Clear(); throw; }
             link.Set(e, true); publishing.Restore();
         }
         try { await Apply(); }

@@ -63,7 +63,7 @@ public sealed class FieldFileClient(Link link,Launcher launcher){
  async Task<Waiting>Pending(CancellationToken ct)=>JsonSerializer.Deserialize<Waiting>(
   await link.Json("GET","/v1/field/files/next",ct:ct),Wire.Json)!;
  async Task Check(CancellationToken lifetime){
-  Enrollment account=link.Config!;FileWork?job=null;
+  Enrollment account=link.Config!;FileWork?job=null;bool failed=false;
   using CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(lifetime);timeout.CancelAfter(TimeSpan.FromSeconds(35));
   CancellationToken ct=timeout.Token;
   try{
@@ -105,9 +105,9 @@ public sealed class FieldFileClient(Link link,Launcher launcher){
    if(job!=null && link.Config==account){try{using CancellationTokenSource cleanup=new(TimeSpan.FromSeconds(3));
     await link.Json("POST","/v1/field/files/"+job.RequestId+"/failed",ct:cleanup.Token);}catch(Exception){}}
    // If polling itself failed, the next try waits 30 s; after a failed transfer it waits 2 s.
-   next=DateTime.UtcNow.AddSeconds(job==null?30:2);
+   next=DateTime.UtcNow.AddSeconds(job==null?30:2);failed=true;
   }catch(OperationCanceledException){}
-  finally{Serving=false;if(job!=null)next=DateTime.UtcNow;}
+  finally{Serving=false;if(job!=null && !failed)next=DateTime.UtcNow;}
  }
  sealed record Waiting(Guid? Active,FileWork? Work);
 }

@@ -64,14 +64,16 @@ public sealed class PrerequisiteInstall {
         [Out] byte[] data, int length, out int returned);
     static Process? Running(InstallerReceipt receipt) {
         if (receipt?.Pid is not > 0) return null;
+        // A process that is gone, or that this user cannot open, is not the installer it started.
+        Process? Process = null;
         try {
-            Process Process = Process.GetProcessById(receipt.Pid);
+            Process = Process.GetProcessById(receipt.Pid);
             // A matching start time guards against a reused PID. A different process with the old
             // PID is never taken for the installer.
             if (!Process.HasExited && Process.StartTime.ToUniversalTime().Ticks == receipt.StartTicks)
                 return Process;
-            Process.Dispose();
-        } catch (ArgumentException) {} catch (InvalidOperationException) {}
+        } catch (ArgumentException) {} catch (InvalidOperationException) {} catch (System.ComponentModel.Win32Exception) {}
+        Process?.Dispose();
         return null;
     }
     string Receipt;
@@ -98,11 +100,11 @@ public sealed class PrerequisiteInstall {
         }).ToArray();
     }
     public void Confirm(Requirement item) {
+        // Confirming while the installer window is still open would record a premature
+        // receipt.
+        using (var Process = Running(Prior(item)))
+            if (Process is not null) throw new Fault("설치 창이 아직 실행 중입니다. 창을 닫은 뒤 확인해 주세요.", 422);
         if (SystemInstalled(item) is { } Installed) {
-            // Confirming while the installer window is still open would record a premature
-            // receipt.
-            using (var Process = Running(Prior(item)))
-                if (Process is not null) throw new Fault("설치 창이 아직 실행 중입니다. 창을 닫은 뒤 확인해 주세요.", 422);
             if (!Installed) throw new Fault(
                 $"Windows에서 {item.Code} {item.Version} 이상을 확인할 수 없습니다. 설치 진행을 눌러 주세요.", 422);
         }

@@ -160,7 +160,7 @@ public sealed class Publisher(Link api, Action<string, object?> report)
       chunk.Headers.ContentRange = new(input.Position - n, input.Position - 1, item.Size);
       using var reply = await api.Send("PUT", $"/v1/admin/upload-sessions/{uploadId}/chunks/{part++}",
         chunk, null, null, ct, h => h.Headers.Add("X-Chunk-SHA256", hash));
-      report("progress", new { phase = "서버 업로드", indeterminate = true,
+      report("progress", new { phase = "서버 업로드", indeterminate = false,
                                completed = input.Position, total = item.Size });
     }
     await api.Json("POST", $"/v1/admin/upload-sessions/{uploadId}/complete", new { }, null, null, ct);

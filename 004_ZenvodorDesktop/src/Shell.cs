@@ -286,6 +286,7 @@ public sealed class Shell : System.Windows.Window
             // window instead.
             if (saved is null || (intent == "login" && !launcher.State.Login))
             { RestoreWindow(); return; }
+            if (work.IsCancellationRequested) { work.Dispose(); work = new(); }
             await launcher.Refresh(work.Token);
             if (intent == "desktop")
                 await launcher.RunDefault(saved, work.Token);
@@ -311,6 +312,8 @@ public sealed class Shell : System.Windows.Window
         if (!await serial.WaitAsync(0)) return;
         try
         {
+            // A cancel from the page ends only the work under way, so polling gets a fresh source.
+            if (work.IsCancellationRequested) { work.Dispose(); work = new(); }
             Updater?.Check(false, lifetime.Token);
             var poll = DateTime.UtcNow >= nextPoll;
             // Next(52, 69) gives 52 to 68 seconds between polls. The jitter keeps many machines
