@@ -106,7 +106,7 @@ sealed class SetupFiles {
     void UpdateFiles(string target) {
         // The stage lives under the target, so moves and replaces stay on the same volume.
         string stage = Directory.CreateDirectory(Path.Combine(target, ".update-" + Guid.NewGuid().ToString("N"))).FullName;
-        var old = new Stack<Action>(); bool of = true;
+        var undo = new Stack<Action>(); bool cleanup = true;
         try {
             string current = Path.Combine(target, Receipt);
             if (File.Exists(current)) {
@@ -118,7 +118,7 @@ sealed class SetupFiles {
                     if (!File.Exists(path) || !Matches(path, item)) continue;
                     // Moved rather than deleted, so a rollback can put them back.
                     string saved = Path.Combine(stage, Guid.NewGuid().ToString("N")); File.Move(path, saved);
-                    old.Push(() => File.Move(saved, path));
+                    undo.Push(() => File.Move(saved, path));
                 }
             }
             string payloadReceipt = Path.Combine(stage, "receipt");
@@ -128,7 +128,7 @@ sealed class SetupFiles {
             // before then leaves the old receipt and old launcher paired.
             foreach (var item in trusted.OrderBy(i => Names.Equals(i.Path, LauncherEntry))) {
                 bool launcher = Names.Equals(item.Path, LauncherEntry);
-                if (launcher) ReplaceFile(payloadReceipt, current, stage, old);
+                if (launcher) ReplaceFile(payloadReceipt, current, stage, undo);
                 string destination = Path.Combine(target, item.Path);
                 if (File.Exists(destination) && Matches(destination, item)) continue;
                 string ready = Path.Combine(stage, Guid.NewGuid().ToString("N"));
@@ -136,17 +136,17 @@ sealed class SetupFiles {
                 // The copy is verified in the stage before it replaces anything in the target.
                 if (!Matches(ready, item)) throw new InvalidDataException("런처 파일 검증 실패 " + item.Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(destination));
-                ReplaceFile(ready, destination, stage, old);
+                ReplaceFile(ready, destination, stage, undo);
             }
         } catch {
             // Undo steps run in reverse order of the changes. If one fails, the stage is kept
             // because it holds the only saved copies, and its path is reported.
-            try { while (old.Count > 0) old.Pop()(); } catch {
-                of = false;
+            try { while (undo.Count > 0) undo.Pop()(); } catch {
+                cleanup = false;
                 throw new IOException("런처 복구 자료를 보관했습니다. " + stage);
             }
             throw;
-        } finally { if (of) Directory.Delete(stage, true); }
+        } finally { if (cleanup) Directory.Delete(stage, true); }
     }
     static void ReplaceFile(string incoming, string path, string stage, Stack<Action> undo) {
         if (File.Exists(path)) {
@@ -172,7 +172,7 @@ sealed class SetupFiles {
         target = Directory.CreateDirectory(target).FullName;
         string id = Guid.NewGuid().ToString("N");
         string stage = Directory.CreateDirectory(Path.Combine(target, ".install-" + id)).FullName;
-        var old = new Stack<Action>(); var retired = new List<string>(); bool of = true;
+        var undo = new Stack<Action>(); var retired = new List<string>(); bool cleanup = true;
         try {
             foreach (string part in parts) {
                 string entry = part + "/" + part + ".exe";
@@ -192,35 +192,35 @@ sealed class SetupFiles {
                 string ready = Path.Combine(stage, part), dest = Path.Combine(target, part), keep = dest + ".previous-" + id;
                 // An existing product folder is moved aside as .previous-<id> rather than deleted.
                 // On failure, the undo steps move it back; on success it is retired with the rest.
-                if (Directory.Exists(dest)) { Directory.Move(dest, keep); old.Push(() => Directory.Move(keep, dest)); retired.Add(keep); }
+                if (Directory.Exists(dest)) { Directory.Move(dest, keep); undo.Push(() => Directory.Move(keep, dest)); retired.Add(keep); }
                 // Undoing moves the new folder back into the stage so the old one can return to
                 // its name.
-                Directory.Move(ready, dest); old.Push(() => Directory.Move(dest, ready));
+                Directory.Move(ready, dest); undo.Push(() => Directory.Move(dest, ready));
             }
             // DeploymentApi is installed but gets no shortcuts.
             foreach (string part in parts.Where(p => p != "DeploymentApi")) {
                 bool launcher = part == "ZENVODORLauncher";
                 string exe = Path.Combine(target, part, part + ".exe");
                 string menu = launcher ? "ZENVODOR 런처 관리.lnk" : "ZENVODOR 배포 관리.lnk";
-                SetShortcut(menus, menu, exe, "--manage", true, id, old, retired);
-                SetShortcut(desktop, launcher ? "ZENVODOR 현장 런처.lnk" : menu, exe, "--manage", desktopOn, id, old, retired);
-                SetShortcut(startup, launcher ? "ZENVODOR Launcher.lnk" : "ZENVODOR Publisher.lnk", exe, launcher ? "--login" : "--manage", startupOn, id, old, retired);
+                SetShortcut(menus, menu, exe, "--manage", true, id, undo, retired);
+                SetShortcut(desktop, launcher ? "ZENVODOR 현장 런처.lnk" : menu, exe, "--manage", desktopOn, id, undo, retired);
+                SetShortcut(startup, launcher ? "ZENVODOR Launcher.lnk" : "ZENVODOR Publisher.lnk", exe, launcher ? "--login" : "--manage", startupOn, id, undo, retired);
                 if (launcher) {
                     string icon = Path.Combine(desktop, "ZENVODORLauncher.exe");
                     // Only files under 1 << 20 bytes (1 MiB) are hashed. A desktop file is retired
                     // only if its hash is one of the listed values.
                     if (File.Exists(icon) && new FileInfo(icon).Length < 1 << 20) {
                         string hash; using (SHA256 sha = SHA256.Create()) using (FileStream input = File.OpenRead(icon)) hash = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "");
-                        if (new[] { "57900C989F623F52EAE6A652DD0CA456922705E129129EB874F4E1E9DDF35194", "42CE51947458BEACFBD1FA4917202BCD53140208080629D82BC9856E2452FA47", "504B3FBE1C0DA4DEC9EC375C4869C75888AA803D6EC252B57E1A2F19357509CA" }.Contains(hash)) Retire(icon, id, old, retired);
+                        if (new[] { "57900C989F623F52EAE6A652DD0CA456922705E129129EB874F4E1E9DDF35194", "42CE51947458BEACFBD1FA4917202BCD53140208080629D82BC9856E2452FA47", "504B3FBE1C0DA4DEC9EC375C4869C75888AA803D6EC252B57E1A2F19357509CA" }.Contains(hash)) Retire(icon, id, undo, retired);
                     }
                 }
             }
         } catch {
-            try { while (old.Count > 0) old.Pop()(); }
-            catch { of = false; throw new IOException("설치 복구가 중단됐습니다. 기존본과 설치 자료를 보관한 위치 " + target); }
+            try { while (undo.Count > 0) undo.Pop()(); }
+            catch { cleanup = false; throw new IOException("설치 복구가 중단됐습니다. 기존본과 설치 자료를 보관한 위치 " + target); }
             throw;
         }
-        finally { if (of && Directory.Exists(stage)) Directory.Delete(stage, true); }
+        finally { if (cleanup && Directory.Exists(stage)) Directory.Delete(stage, true); }
         // Displaced folders, shortcuts and files are deleted only after the whole install has
         // succeeded. Until then they stay available to rollback.
         foreach (string file in retired) if (Directory.Exists(file)) Directory.Delete(file, true); else File.Delete(file);
