@@ -22,7 +22,7 @@ public record BuildInventory(
         var data = new byte[(int)stream.Length];
         stream.ReadExactly(data);
         var inventory = Wire.Read<BuildInventory>(data);
-        if (inventory.Schema is not 1 or < 1 || inventory.ManagedFiles is not { Length: > 0 and <= 80_000 } || inventory.Roles is null
+        if (inventory.Schema is not 1 || inventory.ManagedFiles is not { Length: > 0 and <= Packages.MaxFiles } || inventory.Roles is null
             || inventory.Roles.Any(r => r is null || r.Arguments?.Any(a => a is null) == true) || inventory.PackageBytes <= 0
             || !Hash(inventory.PackageSha256) || (inventory.BaseFilesSha256 is not null && !Hash(inventory.BaseFilesSha256)))
             throw new Fault("ZENVODORPack files.json의 형식이 올바르지 않습니다.", 422);
@@ -38,7 +38,7 @@ public record BuildInventory(
             // Comparing against 24 GiB minus the running total caps the sum at 24 GiB without
             // overflowing it. Names starts from Paths.Names, so a managed path matching one of
             // those fails Add, as does any repeat.
-            if (file is null || file.SizeBytes < 0 || file.SizeBytes > 24L * 1024 * 1024 * 1024 - total || !Hash(file.Sha256) || !names.Add(Paths.Managed(file.Path))
+            if (file is null || file.SizeBytes < 0 || file.SizeBytes > Packages.MaxBytes - total || !Hash(file.Sha256) || !names.Add(Paths.Managed(file.Path))
                 || Paths.ProductProtected(file.Path, protectedPaths))
                 throw new Fault("파일 명세에 중복·보존 경로 또는 잘못된 파일이 있습니다.", 422);
             total += file.SizeBytes;

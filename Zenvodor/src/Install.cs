@@ -137,8 +137,8 @@ public sealed class Install
         // Limits: at least 1 and at most 80,000 files, no negative sizes, and a total of at most
         // 24 GiB.
         if (files.Keys.Any(k=>Paths.ProductProtected(k,m.ProtectedPaths))||
-            files.Count is > 80_000 or 0||files.Values.Any(e=>e.SizeBytes<0)||
-            files.Values.Sum(e=>e.SizeBytes)>24L*1024*1024*1024)
+            files.Count is > Packages.MaxFiles or 0||files.Values.Any(e=>e.SizeBytes<0)||
+            files.Values.Sum(e=>e.SizeBytes)>Packages.MaxBytes)
             throw new Fault("설치 명세의 경로 또는 크기가 잘못되었습니다.", 422);
         if (current is not null&&(current.Manifest.CompanyId!=m.CompanyId||current.Manifest.ProductId!=m.ProductId||
             !Wire.Compatible(m.Detail.Compatibility,current.Manifest.Detail.Compatibility)))

@@ -249,8 +249,8 @@ public static class Packages
         bool folder = Directory.Exists(source);
         if (folder) CheckOutput(Path.GetFullPath(source), output);
         using var zip = folder ? null : ZipFile.OpenRead(source);
-        using var input = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-        using var patch = new ZipArchive(input, ZipArchiveMode.Create);
+        using var file = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+        using var patch = new ZipArchive(file, ZipArchiveMode.Create);
         var old = basis.ManagedFiles.ToDictionary(e => e.Path, Paths.Names);
         var target = new Dictionary<string, Entry>(Paths.Names);
         var roleFiles = new Dictionary<string, Func<Stream>>(Paths.Names);

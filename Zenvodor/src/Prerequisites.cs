@@ -15,7 +15,7 @@ public static class Prerequisites
     public static Requirement[] List(IEnumerable<Entry> files)
     {
         var map = new Dictionary<string, Requirement>(Paths.Names);
-        foreach (var item in files.Where(e => e.Path.StartsWith("zenvodor-prerequisites/", StringComparison.OrdinalIgnoreCase)))
+        foreach (var item in files.Where(e => e.Path.StartsWith(Folder + "/", StringComparison.OrdinalIgnoreCase)))
         {
             var parts = Paths.Managed(item.Path).Split('/');
             if (parts.Length != 4 || !Token(parts[1]) || !Token(parts[2]) ||
