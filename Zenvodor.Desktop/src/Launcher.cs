@@ -130,10 +130,10 @@ public sealed partial class Launcher(Link link, Action<string, object> notify, A
             if (current.Interrupted || State.Prepared != null || HasProductContents(destination))
                 throw new Fault("실행 폴더 이동 전 설치 상태를 확인해 주세요.", 422);
             if (Directory.Exists(destination)) {
-                string doneance = Paths.Under(destination, ".zenvodor-deployment");
-                if (Directory.Exists(doneance)) {
-                    File.Delete(Paths.Under(doneance, "product.lock"));
-                    Directory.Delete(doneance);
+                string workFolder = Paths.Under(destination, ".zenvodor-deployment");
+                if (Directory.Exists(workFolder)) {
+                    File.Delete(Paths.Under(workFolder, "product.lock"));
+                    Directory.Delete(workFolder);
                 }
                 Directory.Delete(destination);
             }

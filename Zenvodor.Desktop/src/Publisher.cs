@@ -82,12 +82,12 @@ public sealed class Publisher(Link api, Action<string, object?> report)
       {
         int preservedCount = 0;
         var sample = new List<string>();
-        int skipped;
+        int count;
         if (source.Length == 0)
         {
           draft = Wire.ForPackageReader(draft with
             { Roles = basis!.Detail.Roles, Compatibility = basis.Detail.Compatibility });
-          skipped = Prerequisites.UpdateOnly(path, basis!, installers, rules);
+          count = Prerequisites.UpdateOnly(path, basis!, installers, rules);
         }
         else if (overlay)
         {
@@ -99,10 +99,10 @@ public sealed class Publisher(Link api, Action<string, object?> report)
           if (proof != null
               && proof.BaseSha256 != Packages.FilesHash(basis!.ManagedFiles))
             throw new Fault("선택한 기준 빌드는 이 증분을 만든 원본과 다릅니다.", 422);
-          skipped = updated.Count + removed.Count;
+          count = updated.Count + removed.Count;
         }
         else if (basis != null)
-          skipped = Packages.CompareComplete(source, path, basis, draft.Roles, rules, ct,
+          count = Packages.CompareComplete(source, path, basis, draft.Roles, rules, ct,
             name => { preservedCount++; if (sample.Count < 12) sample.Add(name); },
             installers, true);
         else
@@ -114,11 +114,11 @@ public sealed class Publisher(Link api, Action<string, object?> report)
           var packaged = Packages.Inspect(path, draft.Roles);
           if (packaged.Any(e => Paths.ProductProtected(e.Path, rules)))
             throw new Fault("제품 보존 파일이 ZIP에 포함되었습니다.", 422);
-          skipped = packaged.Length;
+          count = packaged.Length;
         }
         ct.ThrowIfCancellationRequested();
         return new PreparedBuild(id, c, p, draft, folder, Wire.FileHash(path),
-          new FileInfo(path).Length, skipped, draft.BaseBuildNo != null,
+          new FileInfo(path).Length, count, draft.BaseBuildNo != null,
           preservedCount, sample.ToArray());
       }, ct);
       Wire.WriteAtomic(Path.Combine(api.Space, "publish.json"), Wire.Bytes(built));

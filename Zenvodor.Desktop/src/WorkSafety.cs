@@ -5,7 +5,7 @@ namespace Zenvodor.Desktop;
 /// Holds the install-folder lock streams; disposing releases every lock, and Acquire disposes on
 /// any failure so no lock outlives a refused check.
 /// </summary>
-public sealed class WorkSafety:IDisposable{const uint Q = 0x1000; readonly List<FileStream> locks=[];
+public sealed class WorkSafety:IDisposable{const uint QueryLimitedInformation = 0x1000; readonly List<FileStream> locks=[];
  [DllImport("user32.dll")] static extern bool SetForegroundWindow(IntPtr h); [DllImport("user32.dll")] static extern bool ShowWindowAsync(IntPtr h,int command);
  [DllImport("kernel32.dll",SetLastError=true)] static extern SafeProcessHandle OpenProcess(uint access,bool inherit,int pid);
  [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern bool QueryFullProcessImageName(SafeProcessHandle proc,int flags,StringBuilder path,ref int length);
@@ -13,7 +13,7 @@ public sealed class WorkSafety:IDisposable{const uint Q = 0x1000; readonly List<
  /// Returns null when the process cannot be opened or queried, which callers treat as an unknown
  /// path.
  /// </summary>
- public static string? Image(Process p) { using var handle=OpenProcess(Q,false,p.Id); if(handle.IsInvalid) return null; var s=new StringBuilder(32768); int c=s.Capacity; return QueryFullProcessImageName(handle,0,s,ref c) ? s.ToString() : null; }
+ public static string? Image(Process p) { using var handle=OpenProcess(QueryLimitedInformation,false,p.Id); if(handle.IsInvalid) return null; var s=new StringBuilder(32768); int c=s.Capacity; return QueryFullProcessImageName(handle,0,s,ref c) ? s.ToString() : null; }
  public static Process? Running(string exe) { foreach(var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe))) { if(string.Equals(Image(p),exe,StringComparison.OrdinalIgnoreCase)) return p; p.Dispose(); } return null; }
  public static void Focus(Process p) { if(p.MainWindowHandle!=0) { ShowWindowAsync(p.MainWindowHandle,9); SetForegroundWindow(p.MainWindowHandle); } }
  /// <summary>
