@@ -74,7 +74,7 @@ public sealed class FieldFileClient(Link link,Launcher launcher){
    Serving=true;if(job.Position!=0)throw new Fault("자료 전송을 다시 요청해 주세요.",422);
    FieldShelf.Area[]roots=Areas();
    using Stream input=job.Listing?new MemoryStream(await Task.Run(()=>Wire.Bytes(shelf.List(job.Key,roots)),ct),false):shelf.Open(job.Key,roots);
-   long total=input.Length;if(job.Listing && total>16*1048576)throw new Fault("자료 목록이 너무 큽니다.",422);
+   long total=input.Length;if(job.Listing && total>Zenvodor.FieldFiles.ListLimit)throw new Fault("자료 목록이 너무 큽니다.",422);
    using IncrementalHash digest=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
    FileBlock?current=null;FileWork?pending=job;
    while(link.Config==account && !ct.IsCancellationRequested){
@@ -86,7 +86,7 @@ public sealed class FieldFileClient(Link link,Launcher launcher){
       if(input.Position!=pending.Position)throw new Fault("전송 위치가 변경됐습니다.",422);
       // The read is capped at 512 KiB and shortened for the last block; for example, 1,300,000
       // bytes go out as 524288, 524288 and 251424.
-      byte[]data=new byte[(int)Math.Min(512*1024,total-pending.Position)];await input.ReadExactlyAsync(data,ct);digest.AppendData(data);
+      byte[]data=new byte[(int)Math.Min(Zenvodor.FieldFiles.BlockSize,total-pending.Position)];await input.ReadExactlyAsync(data,ct);digest.AppendData(data);
       // Before the final hash is sent, the file is checked against the version the shelf recorded.
       if(input.Position==total && input is FileStream file)shelf.CheckVersion(job.Key,file);
       string? sha=input.Position==total?Convert.ToHexStringLower(digest.GetHashAndReset()):null;current=new(pending.Position,total,data,sha);
